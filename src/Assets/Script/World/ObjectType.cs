@@ -1,0 +1,7 @@
+namespace Room.World_
+{
+    public enum ObjectType : byte
+    {
+        Player
+    }
+}

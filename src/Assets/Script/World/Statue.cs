@@ -1,0 +1,7 @@
+namespace Room.World_
+{
+    public class Statue : WorldObject<Statue>
+    {
+        public float RespawnTime;
+    }
+}
