@@ -88,7 +88,8 @@ namespace Room.Tests
             Send(ReceiveMessageType.MovePlayer, ID, x, y, 0f, 0f, 0f);
         }
 
-        // The first message of that type (whose first int is id, when given), stepping `seconds` a try while none has come.
+        // The first message of that type (whose first int is id, when given: the reader starts after it),
+        // stepping `seconds` a try while none has come.
         public BinaryReader Expect(SendMessageType type, int? id = null, float seconds = 0)
         {
             for (int tries = 0; tries < 100; tries++)
@@ -97,7 +98,8 @@ namespace Room.Tests
                 byte[] message = inbox.Find(m => m[0] == (byte)type && (id == null || BitConverter.ToInt32(m, 1) == id));
                 if (message == null) continue;
                 inbox.Remove(message);
-                return new BinaryReader(new MemoryStream(message, 1, message.Length - 1));
+                int start = id == null ? 1 : 5;
+                return new BinaryReader(new MemoryStream(message, start, message.Length - start));
             }
             throw new XunitException($"no {type} came");
         }

@@ -66,7 +66,7 @@ namespace Room.Tests
             Assert.Contains(world.Clans, c => c.Name == "Anns" && c.OwnerID == ann.ID);
 
             var created = ann.Expect(SendMessageType.UserCreate, bob.ID);
-            created.ReadBytes(12);
+            created.ReadBytes(8);
             Assert.Equal("Bob", Client.ReadText(created));
         }
 
@@ -148,7 +148,6 @@ namespace Room.Tests
             far.Join("Far");
             mover.Send(ReceiveMessageType.CreateClan, mover.ID, "Movers");
             var clan = mover.Expect(SendMessageType.CreateClan, mover.ID);
-            clan.ReadInt32();
             Client.ReadText(clan);
             mate.Send(ReceiveMessageType.AcceptClan, mate.ID, clan.ReadInt32());
             near.Move(-500, -500);

@@ -207,13 +207,13 @@ namespace Room
                         index = CopyBuffer(BitConverter.GetBytes(R_environment.Loot[templ].Count), sendBuffer, index);
                     }
                     World.Environment.Remove(temp);
-                    SpawnEnvironment(NetworkResources.Environment[R_environment.ResourceID]);
                     Destroy(R_environment.gameObject);
                 }
                 foreach (Player player in Players.Values)
                 {
                     player.Send(ReliableChannel, sendBuffer, index);
                 }
+                if (R_environment.Health <= 0) SpawnEnvironment(NetworkResources.Environment[R_environment.ResourceID]);
             }
         }
         public static void SendBuildingDamage(int ownerID, int id, int damage, Vector2 pos, int playerId)
