@@ -5,13 +5,11 @@ namespace Room.World_.Mobs_
     public class Mob : WorldObject<Mob>
     {
         private const int AttackAnimation = 1;
+        private const float AttackRange = 2f, AttackDelay = 1f, KnockBackForce = 3f;
         public int Health;
         public int MaxHealth;
         public int Damage;
         public float Speed;
-        public float AttackRange = 2f;
-        public float AttackDelay = 1f;
-        public float KnockBackForce = 3f;
         public float RespawnTime;
         public LootItem[] Loot;
         public Rigidbody2D Rigidbody => GetComponent<Rigidbody2D>();
