@@ -83,6 +83,15 @@ namespace Room.Tests
             return world;
         }
 
+        // The ID of a player who is gone: the same account joined again and took it over.
+        public static int GoneID()
+        {
+            using Client left = new Client(), back = new Client();
+            int id = left.Join("Left").ID;
+            back.Join("Back", lastAccount);
+            return id;
+        }
+
         public void Move(float x, float y)
         {
             Send(ReceiveMessageType.MovePlayer, ID, x, y, 0f, 0f, 0f);

@@ -28,6 +28,8 @@ namespace Room.Tests
             Assert.Equal(7, ben.Expect(SendMessageType.PlayerTool, ada.ID).ReadInt32());
             ada.Send(ReceiveMessageType.ChangeAbilitys, ada.ID, abilities);
             Assert.Equal(abilities, ben.Expect(SendMessageType.ChangeAbilitys, ada.ID).ReadBytes(CharacterAbilities.DataSize));
+            ben.Send(ReceiveMessageType.PlayerTool, ada.ID, 9);
+            ben.Send(ReceiveMessageType.ChangeAbilitys, ada.ID, new byte[CharacterAbilities.DataSize]);
             PlayerInfo adaInfo = cal.Join("Cal").Players.Single(p => p.ID == ada.ID);
             Assert.Equal(7, adaInfo.ToolID);
             Assert.Equal(abilities, adaInfo.Abilities);
@@ -42,6 +44,7 @@ namespace Room.Tests
             cid.Join("Cid");
             ann.Send(ReceiveMessageType.PlayerHeal, ann.ID, 10);
             Assert.Equal(NetworkResources.SkinHealths[1] + 10, bob.Expect(SendMessageType.PlayerHeal, ann.ID).ReadInt32());
+            bob.Send(ReceiveMessageType.PlayerHeal, ann.ID, 10);
             bob.Send(ReceiveMessageType.PlayerDamage, ann.ID, 60, 0f, 0f, 0f, bob.ID);
             Assert.Equal(NetworkResources.SkinHealths[1] - 50, cid.Expect(SendMessageType.PlayerDamage, ann.ID).ReadInt32());
 
@@ -49,6 +52,7 @@ namespace Room.Tests
             bob.Send(ReceiveMessageType.PlayerDamage, ann.ID, 1000, 0f, 0f, 0f, bob.ID);
             Assert.True(cid.Expect(SendMessageType.PlayerDamage, ann.ID).ReadInt32() <= 0);
             cid.Got(SendMessageType.PlayerDamage);
+            bob.Send(ReceiveMessageType.PlayerRespawn, ann.ID);
             bob.Send(ReceiveMessageType.PlayerDamage, ann.ID, 5, 0f, 0f, 0f, bob.ID);
             Assert.False(cid.Got(SendMessageType.PlayerDamage));
 
@@ -67,6 +71,7 @@ namespace Room.Tests
             using Client owner = new Client(), other = new Client();
             owner.Join("Builder");
             other.Join("Other");
+            other.Send(ReceiveMessageType.CreateBuilding, owner.ID, 2, 1f, 1f, 0f);
             owner.Send(ReceiveMessageType.CreateBuilding, owner.ID, 2, 5f, 6f, 90f);
             var built = other.Expect(SendMessageType.CreateBuilding, owner.ID);
             Assert.Equal((2, 5f, 6f, 90f), (built.ReadInt32(), built.ReadSingle(), built.ReadSingle(), built.ReadSingle()));
@@ -95,6 +100,7 @@ namespace Room.Tests
             owner.Join("Owl");
             asker.Join("Asker");
             other.Join("Other");
+            other.Send(ReceiveMessageType.CreateClan, owner.ID, "Fake");
             owner.Send(ReceiveMessageType.CreateClan, owner.ID, "Owls");
             var created = other.Expect(SendMessageType.CreateClan, owner.ID);
             Assert.Equal("Owls", Client.ReadText(created));
@@ -102,11 +108,16 @@ namespace Room.Tests
 
             asker.Send(ReceiveMessageType.JoinClan, asker.ID, clanID);
             owner.Expect(SendMessageType.JoinClan, asker.ID);
+            other.Send(ReceiveMessageType.JoinClan, asker.ID, clanID);
+            asker.Send(ReceiveMessageType.AcceptClan, asker.ID, clanID);
             Assert.False(other.Got(SendMessageType.JoinClan));
+            Assert.False(owner.Got(SendMessageType.JoinClan) || other.Got(SendMessageType.AcceptClan));
             owner.Send(ReceiveMessageType.AcceptClan, asker.ID, clanID);
             Assert.Equal(clanID, other.Expect(SendMessageType.AcceptClan, asker.ID).ReadInt32());
             owner.Send(ReceiveMessageType.AcceptClan, asker.ID, clanID);
             Assert.False(other.Got(SendMessageType.AcceptClan));
+            other.Send(ReceiveMessageType.LeaveClan, asker.ID);
+            other.Send(ReceiveMessageType.DestroyClan, clanID);
             using (Client viewer = new Client())
             {
                 Assert.Equal(new[] { asker.ID }, viewer.Join("Viewer").Clans.Single(c => c.ID == clanID).Members);

@@ -149,10 +149,11 @@ namespace Room.Tests
             mover.Send(ReceiveMessageType.CreateClan, mover.ID, "Movers");
             var clan = mover.Expect(SendMessageType.CreateClan, mover.ID);
             Client.ReadText(clan);
-            mate.Send(ReceiveMessageType.AcceptClan, mate.ID, clan.ReadInt32());
+            mover.Send(ReceiveMessageType.AcceptClan, mate.ID, clan.ReadInt32());
             near.Move(-500, -500);
             mate.Move(-800, -800);
             far.Move(-500, -800);
+            far.Send(ReceiveMessageType.MovePlayer, near.ID, 0f, 0f, 0f, 0f, 0f);
 
             mover.Move(-505, -500);
             var moves = Client.ReadMoves(mover.Expect(SendMessageType.ObjectsMove));
@@ -161,6 +162,8 @@ namespace Room.Tests
 
             near.Send(ReceiveMessageType.NoMovePlayer, near.ID);
             Assert.Equal(new[] { mover.ID }, Client.ReadMoves(near.Expect(SendMessageType.ObjectsMove)).players.Keys);
+            far.Send(ReceiveMessageType.NoMovePlayer, near.ID);
+            Assert.False(near.Got(SendMessageType.ObjectsMove));
 
             Thing mob = world.Mobs.First();
             mover.Move(mob.X, mob.Y);

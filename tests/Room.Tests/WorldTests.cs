@@ -58,7 +58,7 @@ namespace Room.Tests
             using (hunter)
             {
                 Mob prefab = NetworkResources.Mobs[mob.ResourceID];
-                hunter.Send(ReceiveMessageType.MobDamage, mob.ID, -50, mob.X - 1, mob.Y, 0f, hunter.ID);
+                hunter.Send(ReceiveMessageType.MobDamage, mob.ID, -50, mob.X - 1, mob.Y, 0f, Client.GoneID());
                 var hit = hunter.Expect(SendMessageType.MobDamage, mob.ID);
                 Assert.Equal(prefab.MaxHealth, hit.ReadInt32());
                 hunter.Send(ReceiveMessageType.MobDamage, mob.ID, 30, mob.X - 1, mob.Y, 2f, hunter.ID);
@@ -148,9 +148,10 @@ namespace Room.Tests
             int buildingID = built.ReadInt32();
             Vector2 pos = new Vector2(4, 5);
 
-            Server.SendMobDamage(mob.ID, 5, pos, 1f, -1);
+            int gone = Client.GoneID();
+            Server.SendMobDamage(mob.ID, 5, pos, 1f, gone);
             var message = other.Expect(SendMessageType.MobDamage, mob.ID);
-            Assert.Equal(new[] { mob.Health - 5, 4f, 5f, 1f, -1f }, new float[] { message.ReadInt32(), message.ReadSingle(), message.ReadSingle(), message.ReadSingle(), message.ReadInt32() });
+            Assert.Equal(new[] { mob.Health - 5, 4f, 5f, 1f, gone }, new float[] { message.ReadInt32(), message.ReadSingle(), message.ReadSingle(), message.ReadSingle(), message.ReadInt32() });
 
             Server.SendEnvironmentDamage(tree.ID, 100000, pos, player.ID);
             message = other.Expect(SendMessageType.EnviromentDamage, tree.ID);

@@ -156,7 +156,7 @@ namespace Room
                 R_mob.Health -= damage;
                 CopyBuffer(BitConverter.GetBytes(R_mob.Health), sendBuffer, 5);
                 int temptemp = playerId;
-                IHealth owner = temptemp >= 0 ? Players[temptemp].Character : null;
+                IHealth owner = temptemp >= 0 && Players.TryGetValue(temptemp, out Player attacker) ? attacker.Character : null;
                 if (R_mob.Health <= 0)
                 {
                     Debug.Log($"Mob Destroy {{ID:{temp}}}");
@@ -482,7 +482,7 @@ namespace Room
                     case ReceiveMessageType.MovePlayer:
                         {
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerID, out Player player))
+                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
                             {
                                 player.Character.Transform.position = new Vector2(BitConverter.ToSingle(buffer, 5), BitConverter.ToSingle(buffer, 9));
                                 player.Character.Rigidbody.velocity = new Vector2(BitConverter.ToSingle(buffer, 17), BitConverter.ToSingle(buffer, 21));
@@ -549,7 +549,7 @@ namespace Room
                     case ReceiveMessageType.NoMovePlayer:
                         {
                             int R_playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(R_playerID, out Player R_player1))
+                            if (Players.TryGetValue(R_playerID, out Player R_player1) && R_player1 == R_player)
                             {
                                 float x11 = R_player1.Character.Transform.position.x, y11 = R_player1.Character.Transform.position.y, x22, y22;
                                 sendBuffer[0] = (byte)SendMessageType.ObjectsMove;
@@ -621,7 +621,7 @@ namespace Room
                         {
                             buffer[0] = (byte)SendMessageType.PlayerTool;
                             int playerId = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerId, out Player play))
+                            if (Players.TryGetValue(playerId, out Player play) && play == R_player)
                             {
                                 int toolID = BitConverter.ToInt32(buffer, 5);
                                 play.Character.ToolID = toolID;
@@ -697,7 +697,7 @@ namespace Room
                                 mob.Health -= damage;
                                 CopyBuffer(BitConverter.GetBytes(mob.Health), buffer, 5);
                                 int playerID = BitConverter.ToInt32(buffer, 21);
-                                IHealth owner = playerID >= 0 ? Players[playerID].Character : null;
+                                IHealth owner = playerID >= 0 && Players.TryGetValue(playerID, out Player attacker) ? attacker.Character : null;
                                 int index = 25, oldIndex = 0;
                                 if (mob.Health <= 0)
                                 {
@@ -828,7 +828,7 @@ namespace Room
                         {
                             buffer[0] = (byte)SendMessageType.PlayerHeal;
                             int playerId = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerId, out Player pl))
+                            if (Players.TryGetValue(playerId, out Player pl) && pl == R_player)
                             {
                                 int heal = BitConverter.ToInt32(buffer, 5);
                                 pl.Character.Health += heal;
@@ -844,7 +844,7 @@ namespace Room
                         {
                             buffer[0] = (byte)SendMessageType.CreateBuilding;
                             int playerId = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerId, out Player play1))
+                            if (Players.TryGetValue(playerId, out Player play1) && play1 == R_player)
                             {
                                 int buildingId = BitConverter.ToInt32(buffer, 5);
                                 if (buildingId < NetworkResources.Buildings.Length)
@@ -873,7 +873,7 @@ namespace Room
                     case ReceiveMessageType.PlayerRespawn:
                         {
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerID, out Player player))
+                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
                             {
                                 player.Character.gameObject.SetActive(true);
                                 player.Character.Init(player, NetworkResources.SkinHealths[player.SkinID]);
@@ -893,7 +893,7 @@ namespace Room
                             if (Players.TryGetValue(playerID, out Player player))
                             {
                                 int clanID = BitConverter.ToInt32(buffer, 5);
-                                if (Clans.TryGetValue(clanID, out Clan clan) && !clan.Members.Contains(player))
+                                if (Clans.TryGetValue(clanID, out Clan clan) && clan.Owner == R_player && !clan.Members.Contains(player))
                                 {
                                     clan.Members.Add(player);
                                     player.Clan = clan;
@@ -910,7 +910,7 @@ namespace Room
                     case ReceiveMessageType.JoinClan:
                         {
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerID, out Player player))
+                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
                             {
                                 int clanID = BitConverter.ToInt32(buffer, 5);
                                 if (Clans.TryGetValue(clanID, out Clan clan))
@@ -925,7 +925,7 @@ namespace Room
                     case ReceiveMessageType.LeaveClan:
                         {
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerID, out Player player))
+                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
                             {
                                 player.Clan.Members.Remove(player);
                                 player.Clan = null;
@@ -942,7 +942,7 @@ namespace Room
                             int playerID = BitConverter.ToInt32(buffer, 1);
                             int nameLength = BitConverter.ToInt32(buffer, 5);
                             string name = Encoding.UTF8.GetString(buffer, 9, nameLength);
-                            if (Players.TryGetValue(playerID, out Player player))
+                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
                             {
                                 Clan clan = new Clan(name, player);
                                 Clans.Add(clan.ID, clan);
@@ -959,7 +959,7 @@ namespace Room
                     case ReceiveMessageType.DestroyClan:
                         {
                             int clanID = BitConverter.ToInt32(buffer, 1);
-                            if (Clans.TryGetValue(clanID, out Clan clan))
+                            if (Clans.TryGetValue(clanID, out Clan clan) && clan.Owner == R_player)
                             {
                                 Debug.Log($"Destroy Clan: {clan.Name}");
                                 buffer[0] = (byte)SendMessageType.DestroyClan;
@@ -980,7 +980,7 @@ namespace Room
                         {
                             buffer[0] = (byte)SendMessageType.ChangeAbilitys;
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerID, out Player player))
+                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
                             {
                                 player.Character.Abilities = CharacterAbilities.Deserialize(buffer, 5);
                                 foreach (Player item in Players.Values)
