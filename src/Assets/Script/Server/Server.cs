@@ -135,8 +135,7 @@ namespace Room
         public static void SendMobDamage(int id, int damage, Vector2 pos, float knockBackForce, int playerId)
         {
             int index = 0;
-            int temp = id;
-            if (World.Mobs.TryGetValue(temp, out Mob R_mob))
+            if (World.Mobs.TryGetValue(id, out Mob R_mob))
             {
                 sendBuffer[index++] = (byte)SendMessageType.MobDamage;
                 index = CopyBuffer(BitConverter.GetBytes(id), sendBuffer, index);
@@ -155,18 +154,17 @@ namespace Room
                 }
                 R_mob.Health -= damage;
                 CopyBuffer(BitConverter.GetBytes(R_mob.Health), sendBuffer, 5);
-                int temptemp = playerId;
-                IHealth owner = temptemp >= 0 && Players.TryGetValue(temptemp, out Player attacker) ? attacker.Character : null;
+                IHealth owner = playerId >= 0 && Players.TryGetValue(playerId, out Player attacker) ? attacker.Character : null;
                 if (R_mob.Health <= 0)
                 {
-                    Debug.Log($"Mob Destroy {{ID:{temp}}}");
+                    Debug.Log($"Mob Destroy {{ID:{id}}}");
                     index = CopyBuffer(BitConverter.GetBytes(R_mob.Loot.Length), sendBuffer, index);
                     for (int templ = 0; templ < R_mob.Loot.Length; templ++)
                     {
                         sendBuffer[index++] = (byte)R_mob.Loot[templ].Type;
                         index = CopyBuffer(BitConverter.GetBytes(R_mob.Loot[templ].Count), sendBuffer, index);
                     }
-                    World.Mobs.Remove(temp);
+                    World.Mobs.Remove(id);
                     Destroy(R_mob.gameObject);
                     R_mob.OnDead(owner);
                 }
@@ -184,8 +182,7 @@ namespace Room
         public static void SendEnvironmentDamage(int id, int damage, Vector2 pos, int playerId)
         {
             int index = 0;
-            int temp = id;
-            if (World.Environment.TryGetValue(temp, out World_.Environment_.Environment R_environment))
+            if (World.Environment.TryGetValue(id, out World_.Environment_.Environment R_environment))
             {
                 sendBuffer[index++] = (byte)SendMessageType.EnviromentDamage;
                 index = CopyBuffer(BitConverter.GetBytes(id), sendBuffer, index);
@@ -199,14 +196,14 @@ namespace Room
 
                 if (R_environment.Health <= 0)
                 {
-                    Debug.Log($"Environment Destroy {{ID:{temp}}}");
+                    Debug.Log($"Environment Destroy {{ID:{id}}}");
                     index = CopyBuffer(BitConverter.GetBytes(R_environment.Loot.Length), sendBuffer, index);
                     for (int templ = 0; templ < R_environment.Loot.Length; templ++)
                     {
                         sendBuffer[index++] = (byte)R_environment.Loot[templ].Type;
                         index = CopyBuffer(BitConverter.GetBytes(R_environment.Loot[templ].Count), sendBuffer, index);
                     }
-                    World.Environment.Remove(temp);
+                    World.Environment.Remove(id);
                     Destroy(R_environment.gameObject);
                 }
                 foreach (Player player in Players.Values)
@@ -274,40 +271,39 @@ namespace Room
                 long R_AccountID = BitConverter.ToInt64(buffer, 1);
 
                 Action disconnectEproxyPlayer = null;
-                foreach (Player R_player in Players.Values)
+                foreach (Player oldPlayer in Players.Values)
                 {
-                    Player _player = R_player;
-                    if (R_player.AccountID.Equals(R_AccountID) || (R_player.Host.Equals(host) && R_player.Connection.Equals(connection)))
+                    if (oldPlayer.AccountID.Equals(R_AccountID) || (oldPlayer.Host.Equals(host) && oldPlayer.Connection.Equals(connection)))
                     {
                         disconnectEproxyPlayer = () =>
                         {
-                            if (DisconnectCoroutines.TryGetValue(_player.ID, out Coroutine coroutine))
+                            if (DisconnectCoroutines.TryGetValue(oldPlayer.ID, out Coroutine coroutine))
                             {
                                 Instance.StopCoroutine(coroutine);
-                                DisconnectCoroutines.Remove(_player.ID);
+                                DisconnectCoroutines.Remove(oldPlayer.ID);
                             }
-                            if (host != _player.Host || connection != _player.Connection)
+                            if (host != oldPlayer.Host || connection != oldPlayer.Connection)
                             {
                                 sendBuffer[0] = (byte)SendMessageType.GlobalMessage;
                                 sendBuffer[1] = (byte)GlobalMessageType.DisconnectPlayer;
-                                _player.Send(ReliableChannel, sendBuffer, 2);
+                                oldPlayer.Send(ReliableChannel, sendBuffer, 2);
                             }
-                            PlayerConnections.Remove(IntIntToLong(_player.Host, _player.Connection));
-                            Players.Remove(_player.ID);
-                            Destroy(_player.Character.gameObject);
-                            if (_player.Clan != null)
+                            PlayerConnections.Remove(IntIntToLong(oldPlayer.Host, oldPlayer.Connection));
+                            Players.Remove(oldPlayer.ID);
+                            Destroy(oldPlayer.Character.gameObject);
+                            if (oldPlayer.Clan != null)
                             {
-                                if (_player.Clan.Owner == _player)
+                                if (oldPlayer.Clan.Owner == oldPlayer)
                                 {
-                                    Clans.Remove(_player.Clan.ID);
+                                    Clans.Remove(oldPlayer.Clan.ID);
                                 }
                                 else
                                 {
-                                    _player.Clan.Members.Remove(_player);
+                                    oldPlayer.Clan.Members.Remove(oldPlayer);
                                 }
                             }
                             sendBuffer[0] = (byte)SendMessageType.PlayerDisconnect;
-                            CopyBuffer(BitConverter.GetBytes(_player.ID), sendBuffer, 1);
+                            CopyBuffer(BitConverter.GetBytes(oldPlayer.ID), sendBuffer, 1);
                             foreach (Player templayer in Players.Values)
                             {
                                 templayer.Send(ReliableChannel, sendBuffer, 5);
@@ -489,7 +485,7 @@ namespace Room
                                 player.Character.Transform.eulerAngles = new Vector3(0, 0, BitConverter.ToSingle(buffer, 13));
                                 player.HasConnection = true;
                                 player.MovesCount++;
-                                player.AllPing += (DateTime.Now - Players[playerID].lastMoveTime).Milliseconds;
+                                player.AllPing += (DateTime.Now - player.lastMoveTime).Milliseconds;
                                 player.lastMoveTime = DateTime.Now;
 
                                 float x11 = player.Character.Transform.position.x, y11 = player.Character.Transform.position.y, x22, y22;
@@ -832,7 +828,7 @@ namespace Room
                             {
                                 int heal = BitConverter.ToInt32(buffer, 5);
                                 pl.Character.Health += heal;
-                                CopyBuffer(BitConverter.GetBytes(Players[playerId].Character.Health), buffer, 5);
+                                CopyBuffer(BitConverter.GetBytes(pl.Character.Health), buffer, 5);
                                 foreach (Player item in Players.Values)
                                 {
                                     item.Send(ReliableChannel, buffer, 9);
@@ -861,7 +857,7 @@ namespace Room
                                     play1.BuildingsCounts[building.BuildingID]++;
                                     building.Init(pos, rotation, play1);
                                     CopyBuffer(BitConverter.GetBytes(building.ID), buffer, 21);
-                                    Players[playerId].Buildings.Add(building.ID, building);
+                                    play1.Buildings.Add(building.ID, building);
                                     foreach (Player item in Players.Values)
                                     {
                                         item.Send(ReliableChannel, buffer, 25);
@@ -878,8 +874,8 @@ namespace Room
                                 player.Character.gameObject.SetActive(true);
                                 player.Character.Init(player, NetworkResources.SkinHealths[player.SkinID]);
                                 buffer[0] = (byte)SendMessageType.PlayerRespawn;
-                                CopyBuffer(BitConverter.GetBytes(Players[playerID].Character.Transform.position.x), buffer, 5);
-                                CopyBuffer(BitConverter.GetBytes(Players[playerID].Character.Transform.position.y), buffer, 9);
+                                CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.x), buffer, 5);
+                                CopyBuffer(BitConverter.GetBytes(player.Character.Transform.position.y), buffer, 9);
                                 foreach (Player item in Players.Values)
                                 {
                                     item.Send(ReliableChannel, buffer, 13);
@@ -915,7 +911,7 @@ namespace Room
                                 int clanID = BitConverter.ToInt32(buffer, 5);
                                 if (Clans.TryGetValue(clanID, out Clan clan))
                                 {
-                                    Debug.Log($"Join Clan {{Player:{player.Nickname}}} {{Clan {Clans[clanID].Name}}}");
+                                    Debug.Log($"Join Clan {{Player:{player.Nickname}}} {{Clan {clan.Name}}}");
                                     buffer[0] = (byte)SendMessageType.JoinClan;
                                     clan.Owner.Send(ReliableChannel, buffer, 5);
                                 }
@@ -946,7 +942,7 @@ namespace Room
                             {
                                 Clan clan = new Clan(name, player);
                                 Clans.Add(clan.ID, clan);
-                                Debug.Log($"Creating Clan {{Name:{name}}} {{Owner {Players[playerID].Nickname}}}");
+                                Debug.Log($"Creating Clan {{Name:{name}}} {{Owner {player.Nickname}}}");
                                 buffer[0] = (byte)SendMessageType.CreateClan;
                                 CopyBuffer(BitConverter.GetBytes(clan.ID), buffer, 9 + nameLength);
                                 foreach (Player item in Players.Values)
