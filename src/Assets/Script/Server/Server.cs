@@ -59,14 +59,14 @@ namespace Room
                 {
                     case NetworkEventType.DataEvent:
                         if (buffer[0].Equals((byte)117)) break;
-                        if (!buffer[0].Equals((byte)1) && !buffer[0].Equals((byte)7)) Debug.Log($"Data: {(ReceiveMessageType)buffer[0]}");
+                        if (!buffer[0].Equals((byte)ReceiveMessageType.MovePlayer) && !buffer[0].Equals((byte)ReceiveMessageType.NoMovePlayer)) Debug.Log($"Data: {(ReceiveMessageType)buffer[0]}");
                         ExecuteRequest((ReceiveMessageType)buffer[0], recHost, connection);
                         break;
                     case NetworkEventType.ConnectEvent:
                         Debug.Log("Listener Connected");
                         Listeners.Add(new Listener(recHost, connection));
                         int index = 0;
-                        sendBuffer[index++] = 21;
+                        sendBuffer[index++] = (byte)SendMessageType.ListenerUpdate;
                         index = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, index);
                         index = CopyBuffer(BitConverter.GetBytes(MaxPlayerCount), sendBuffer, index);
                         Send(sendBuffer, 9, recHost, connection, ReliableChannel);
