@@ -72,11 +72,11 @@ namespace Room
                         Send(sendBuffer, 9, recHost, connection, ReliableChannel);
                         break;
                     case NetworkEventType.DisconnectEvent:
-                        for (int templ = 0; templ < Listeners.Count; templ++)
+                        for (int i = 0; i < Listeners.Count; i++)
                         {
-                            if (Listeners[templ].Host == recHost && Listeners[templ].Connection == connection)
+                            if (Listeners[i].Host == recHost && Listeners[i].Connection == connection)
                             {
-                                Listeners.RemoveAt(templ);
+                                Listeners.RemoveAt(i);
                             }
                         }
                         foreach (Player player in Players.Values)
@@ -118,24 +118,24 @@ namespace Room
             }
             sendBuffer[0] = (byte)SendMessageType.PlayerDisconnect;
             CopyBuffer(BitConverter.GetBytes(player.ID), sendBuffer, 1);
-            foreach (Player R_player in Players.Values)
+            foreach (Player item in Players.Values)
             {
-                R_player.Send(ReliableChannel, sendBuffer, 5);
+                item.Send(ReliableChannel, sendBuffer, 5);
             }
-            int R_index = 0;
-            sendBuffer[R_index++] = (byte)SendMessageType.ListenerUpdate;
-            R_index = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, R_index);
-            R_index = CopyBuffer(BitConverter.GetBytes(MaxPlayerCount), sendBuffer, R_index);
-            for (int templ = 0; templ < Listeners.Count; templ++)
+            int index = 0;
+            sendBuffer[index++] = (byte)SendMessageType.ListenerUpdate;
+            index = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, index);
+            index = CopyBuffer(BitConverter.GetBytes(MaxPlayerCount), sendBuffer, index);
+            for (int i = 0; i < Listeners.Count; i++)
             {
-                Send(sendBuffer, 9, Listeners[templ].Host, Listeners[templ].Connection, ReliableChannel);
+                Send(sendBuffer, 9, Listeners[i].Host, Listeners[i].Connection, ReliableChannel);
             }
         }
 
         public static void SendMobDamage(int id, int damage, Vector2 pos, float knockBackForce, int playerId)
         {
             int index = 0;
-            if (World.Mobs.TryGetValue(id, out Mob R_mob))
+            if (World.Mobs.TryGetValue(id, out Mob mob))
             {
                 sendBuffer[index++] = (byte)SendMessageType.MobDamage;
                 index = CopyBuffer(BitConverter.GetBytes(id), sendBuffer, index);
@@ -144,34 +144,34 @@ namespace Room
                 index = CopyBuffer(BitConverter.GetBytes(pos.y), sendBuffer, index);
                 index = CopyBuffer(BitConverter.GetBytes(knockBackForce), sendBuffer, index);
                 index = CopyBuffer(BitConverter.GetBytes(playerId), sendBuffer, index);
-                if (R_mob.Health - damage < 0)
+                if (mob.Health - damage < 0)
                 {
-                    damage = R_mob.Health;
+                    damage = mob.Health;
                 }
-                if (R_mob.Health - damage > R_mob.MaxHealth)
+                if (mob.Health - damage > mob.MaxHealth)
                 {
-                    damage = -(R_mob.MaxHealth - R_mob.Health);
+                    damage = -(mob.MaxHealth - mob.Health);
                 }
-                R_mob.Health -= damage;
-                CopyBuffer(BitConverter.GetBytes(R_mob.Health), sendBuffer, 5);
+                mob.Health -= damage;
+                CopyBuffer(BitConverter.GetBytes(mob.Health), sendBuffer, 5);
                 IHealth owner = playerId >= 0 && Players.TryGetValue(playerId, out Player attacker) ? attacker.Character : null;
-                if (R_mob.Health <= 0)
+                if (mob.Health <= 0)
                 {
                     Debug.Log($"Mob Destroy {{ID:{id}}}");
-                    index = CopyBuffer(BitConverter.GetBytes(R_mob.Loot.Length), sendBuffer, index);
-                    for (int templ = 0; templ < R_mob.Loot.Length; templ++)
+                    index = CopyBuffer(BitConverter.GetBytes(mob.Loot.Length), sendBuffer, index);
+                    for (int i = 0; i < mob.Loot.Length; i++)
                     {
-                        sendBuffer[index++] = (byte)R_mob.Loot[templ].Type;
-                        index = CopyBuffer(BitConverter.GetBytes(R_mob.Loot[templ].Count), sendBuffer, index);
+                        sendBuffer[index++] = (byte)mob.Loot[i].Type;
+                        index = CopyBuffer(BitConverter.GetBytes(mob.Loot[i].Count), sendBuffer, index);
                     }
                     World.Mobs.Remove(id);
-                    Destroy(R_mob.gameObject);
-                    R_mob.OnDead(owner);
+                    Destroy(mob.gameObject);
+                    mob.OnDead(owner);
                 }
                 else
                 {
-                    R_mob.AddKnockback(pos, knockBackForce);
-                    R_mob.OnHit(owner);
+                    mob.AddKnockback(pos, knockBackForce);
+                    mob.OnHit(owner);
                 }
                 foreach (Player player in Players.Values)
                 {
@@ -182,7 +182,7 @@ namespace Room
         public static void SendEnvironmentDamage(int id, int damage, Vector2 pos, int playerId)
         {
             int index = 0;
-            if (World.Environment.TryGetValue(id, out World_.Environment_.Environment R_environment))
+            if (World.Environment.TryGetValue(id, out World_.Environment_.Environment environment))
             {
                 sendBuffer[index++] = (byte)SendMessageType.EnviromentDamage;
                 index = CopyBuffer(BitConverter.GetBytes(id), sendBuffer, index);
@@ -191,32 +191,32 @@ namespace Room
                 index = CopyBuffer(BitConverter.GetBytes(pos.y), sendBuffer, index);
                 index = CopyBuffer(BitConverter.GetBytes(playerId), sendBuffer, index);
 
-                R_environment.Health -= damage;
-                CopyBuffer(BitConverter.GetBytes(R_environment.Health), sendBuffer, 5);
+                environment.Health -= damage;
+                CopyBuffer(BitConverter.GetBytes(environment.Health), sendBuffer, 5);
 
-                if (R_environment.Health <= 0)
+                if (environment.Health <= 0)
                 {
                     Debug.Log($"Environment Destroy {{ID:{id}}}");
-                    index = CopyBuffer(BitConverter.GetBytes(R_environment.Loot.Length), sendBuffer, index);
-                    for (int templ = 0; templ < R_environment.Loot.Length; templ++)
+                    index = CopyBuffer(BitConverter.GetBytes(environment.Loot.Length), sendBuffer, index);
+                    for (int i = 0; i < environment.Loot.Length; i++)
                     {
-                        sendBuffer[index++] = (byte)R_environment.Loot[templ].Type;
-                        index = CopyBuffer(BitConverter.GetBytes(R_environment.Loot[templ].Count), sendBuffer, index);
+                        sendBuffer[index++] = (byte)environment.Loot[i].Type;
+                        index = CopyBuffer(BitConverter.GetBytes(environment.Loot[i].Count), sendBuffer, index);
                     }
                     World.Environment.Remove(id);
-                    Destroy(R_environment.gameObject);
+                    Destroy(environment.gameObject);
                 }
                 foreach (Player player in Players.Values)
                 {
                     player.Send(ReliableChannel, sendBuffer, index);
                 }
-                if (R_environment.Health <= 0) SpawnEnvironment(NetworkResources.Environment[R_environment.ResourceID]);
+                if (environment.Health <= 0) SpawnEnvironment(NetworkResources.Environment[environment.ResourceID]);
             }
         }
         public static void SendBuildingDamage(int ownerID, int id, int damage, Vector2 pos, int playerId)
         {
             int index = 0;
-            if (Players.TryGetValue(ownerID, out Player R_player) && R_player.Buildings.TryGetValue(id, out Building R_building))
+            if (Players.TryGetValue(ownerID, out Player owner) && owner.Buildings.TryGetValue(id, out Building building))
             {
                 sendBuffer[index++] = (byte)SendMessageType.BuildDamage;
                 index = CopyBuffer(BitConverter.GetBytes(ownerID), sendBuffer, index);
@@ -225,19 +225,19 @@ namespace Room
                 index = CopyBuffer(BitConverter.GetBytes(pos.x), sendBuffer, index);
                 index = CopyBuffer(BitConverter.GetBytes(pos.y), sendBuffer, index);
                 index = CopyBuffer(BitConverter.GetBytes(playerId), sendBuffer, index);
-                R_building.Health -= damage;
-                CopyBuffer(BitConverter.GetBytes(R_building.Health), sendBuffer, 9);
-                if (R_building.Health <= 0)
+                building.Health -= damage;
+                CopyBuffer(BitConverter.GetBytes(building.Health), sendBuffer, 9);
+                if (building.Health <= 0)
                 {
-                    index = CopyBuffer(BitConverter.GetBytes(R_building.Loot.Length), sendBuffer, index);
-                    for (int templ = 0; templ < R_building.Loot.Length; templ++)
+                    index = CopyBuffer(BitConverter.GetBytes(building.Loot.Length), sendBuffer, index);
+                    for (int i = 0; i < building.Loot.Length; i++)
                     {
-                        sendBuffer[index++] = (byte)R_building.Loot[templ].Type;
-                        index = CopyBuffer(BitConverter.GetBytes(R_building.Loot[templ].Count), sendBuffer, index);
+                        sendBuffer[index++] = (byte)building.Loot[i].Type;
+                        index = CopyBuffer(BitConverter.GetBytes(building.Loot[i].Count), sendBuffer, index);
                     }
-                    R_player.Buildings.Remove(id);
-                    R_player.BuildingsCounts[R_building.BuildingID]--;
-                    Destroy(R_building.gameObject);
+                    owner.Buildings.Remove(id);
+                    owner.BuildingsCounts[building.BuildingID]--;
+                    Destroy(building.gameObject);
                 }
                 foreach (Player player in Players.Values)
                 {
@@ -261,21 +261,21 @@ namespace Room
             long connID = IntIntToLong(host, connection);
             if (msgType.Equals(ReceiveMessageType.Join))
             {
-                for (int templ = 0; templ < Listeners.Count; templ++)
+                for (int i = 0; i < Listeners.Count; i++)
                 {
-                    if (Listeners[templ].Host == host && Listeners[templ].Connection == connection)
+                    if (Listeners[i].Host == host && Listeners[i].Connection == connection)
                     {
-                        Listeners.RemoveAt(templ);
+                        Listeners.RemoveAt(i);
                     }
                 }
-                long R_AccountID = BitConverter.ToInt64(buffer, 1);
+                long accountID = BitConverter.ToInt64(buffer, 1);
 
-                Action disconnectEproxyPlayer = null;
+                Action disconnectOldPlayer = null;
                 foreach (Player oldPlayer in Players.Values)
                 {
-                    if (oldPlayer.AccountID.Equals(R_AccountID) || (oldPlayer.Host.Equals(host) && oldPlayer.Connection.Equals(connection)))
+                    if (oldPlayer.AccountID.Equals(accountID) || (oldPlayer.Host.Equals(host) && oldPlayer.Connection.Equals(connection)))
                     {
-                        disconnectEproxyPlayer = () =>
+                        disconnectOldPlayer = () =>
                         {
                             if (DisconnectCoroutines.TryGetValue(oldPlayer.ID, out Coroutine coroutine))
                             {
@@ -304,30 +304,30 @@ namespace Room
                             }
                             sendBuffer[0] = (byte)SendMessageType.PlayerDisconnect;
                             CopyBuffer(BitConverter.GetBytes(oldPlayer.ID), sendBuffer, 1);
-                            foreach (Player templayer in Players.Values)
+                            foreach (Player item in Players.Values)
                             {
-                                templayer.Send(ReliableChannel, sendBuffer, 5);
+                                item.Send(ReliableChannel, sendBuffer, 5);
                             }
                             int index = 0;
                             sendBuffer[index++] = (byte)SendMessageType.ListenerUpdate;
                             index = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, index);
                             index = CopyBuffer(BitConverter.GetBytes(MaxPlayerCount), sendBuffer, index);
-                            for (int templistener = 0; templistener < Listeners.Count; templistener++)
+                            for (int i = 0; i < Listeners.Count; i++)
                             {
-                                Send(sendBuffer, 9, Listeners[templistener].Host, Listeners[templistener].Connection, ReliableChannel);
+                                Send(sendBuffer, 9, Listeners[i].Host, Listeners[i].Connection, ReliableChannel);
                             }
                         };
                     }
                 }
 
-                if (disconnectEproxyPlayer != null) disconnectEproxyPlayer();
+                if (disconnectOldPlayer != null) disconnectOldPlayer();
 
                 if (Players.Count < MaxPlayerCount)
                 {
                     int nameLength = BitConverter.ToInt32(buffer, 9);
                     string name = Encoding.UTF8.GetString(buffer, 13, nameLength);
                     int skinID = BitConverter.ToInt32(buffer, 13 + nameLength);
-                    Player player = new Player(connection, host, R_AccountID, name, skinID);
+                    Player player = new Player(connection, host, accountID, name, skinID);
                     PlayerConnections.Add(connID, player);
                     int index = 0;
                     sendBuffer[index++] = (byte)SendMessageType.Join;
@@ -348,11 +348,11 @@ namespace Room
 
                     foreach (var item in Players.Values)
                     {
-                        byte[] name1 = Encoding.UTF8.GetBytes(item.Nickname);
+                        byte[] nickname = Encoding.UTF8.GetBytes(item.Nickname);
                         index = CopyBuffer(BitConverter.GetBytes(item.ID), sendBuffer, index);
                         index = CopyBuffer(BitConverter.GetBytes(item.AccountID), sendBuffer, index);
-                        index = CopyBuffer(BitConverter.GetBytes(name1.Length), sendBuffer, index);
-                        index = CopyBuffer(name1, sendBuffer, index);
+                        index = CopyBuffer(BitConverter.GetBytes(nickname.Length), sendBuffer, index);
+                        index = CopyBuffer(nickname, sendBuffer, index);
                         index = CopyBuffer(BitConverter.GetBytes(item.Character.Health), sendBuffer, index);
                         index = CopyBuffer(BitConverter.GetBytes(item.SkinID), sendBuffer, index);
                         index = CopyBuffer(BitConverter.GetBytes(item.Rating), sendBuffer, index);
@@ -410,17 +410,17 @@ namespace Room
                     TimeSpan ago = DateTime.Now - StartTime;
                     index = CopyBuffer(BitConverter.GetBytes((int)ago.TotalSeconds % 720), sendBuffer, index);
                     index = CopyBuffer(BitConverter.GetBytes(Clans.Count), sendBuffer, index);
-                    foreach (Clan nclan in Clans.Values)
+                    foreach (Clan clan in Clans.Values)
                     {
-                        byte[] name1 = Encoding.UTF8.GetBytes(nclan.Name);
-                        index = CopyBuffer(BitConverter.GetBytes(nclan.ID), sendBuffer, index);
-                        index = CopyBuffer(BitConverter.GetBytes(name1.Length), sendBuffer, index);
-                        index = CopyBuffer(name1, sendBuffer, index);
-                        index = CopyBuffer(BitConverter.GetBytes(nclan.Owner?.ID ?? -1), sendBuffer, index);
-                        index = CopyBuffer(BitConverter.GetBytes(nclan.Members.Count), sendBuffer, index);
-                        for (int i = 0; i < nclan.Members.Count; i++)
+                        byte[] clanName = Encoding.UTF8.GetBytes(clan.Name);
+                        index = CopyBuffer(BitConverter.GetBytes(clan.ID), sendBuffer, index);
+                        index = CopyBuffer(BitConverter.GetBytes(clanName.Length), sendBuffer, index);
+                        index = CopyBuffer(clanName, sendBuffer, index);
+                        index = CopyBuffer(BitConverter.GetBytes(clan.Owner?.ID ?? -1), sendBuffer, index);
+                        index = CopyBuffer(BitConverter.GetBytes(clan.Members.Count), sendBuffer, index);
+                        for (int i = 0; i < clan.Members.Count; i++)
                         {
-                            index = CopyBuffer(BitConverter.GetBytes(nclan.Members[i].ID), sendBuffer, index);
+                            index = CopyBuffer(BitConverter.GetBytes(clan.Members[i].ID), sendBuffer, index);
                         }
                     }
                     player.Send(ReliableFragmentedChannel, sendBuffer, index);
@@ -429,9 +429,9 @@ namespace Room
                     sendBuffer[index++] = (byte)SendMessageType.ListenerUpdate;
                     index = CopyBuffer(BitConverter.GetBytes(Players.Count), sendBuffer, index);
                     index = CopyBuffer(BitConverter.GetBytes(MaxPlayerCount), sendBuffer, index);
-                    for (int templ = 0; templ < Listeners.Count; templ++)
+                    for (int i = 0; i < Listeners.Count; i++)
                     {
-                        Send(sendBuffer, 9, Listeners[templ].Host, Listeners[templ].Connection, ReliableChannel);
+                        Send(sendBuffer, 9, Listeners[i].Host, Listeners[i].Connection, ReliableChannel);
                     }
                 }
                 else
@@ -445,10 +445,10 @@ namespace Room
             else if (msgType.Equals(ReceiveMessageType.Reconnect))
             {
                 int id = BitConverter.ToInt32(buffer, 1);
-                if (DisconnectCoroutines.TryGetValue(id, out Coroutine coRoutine))
+                if (DisconnectCoroutines.TryGetValue(id, out Coroutine coroutine))
                 {
                     DisconnectCoroutines.Remove(id);
-                    Instance.StopCoroutine(coRoutine);
+                    Instance.StopCoroutine(coroutine);
                     Player player = Players[id];
                     PlayerConnections.Add(connID, player);
                     player.ChangeConnection(host, connection);
@@ -467,7 +467,7 @@ namespace Room
                 sendBuffer[0] = (byte)SendMessageType.GetPing;
                 Send(sendBuffer, 1, host, connection, ReliableChannel);
             }
-            else if (PlayerConnections.TryGetValue(connID, out Player R_player))
+            else if (PlayerConnections.TryGetValue(connID, out Player sender))
             {
                 switch (msgType)
                 {
@@ -478,7 +478,7 @@ namespace Room
                     case ReceiveMessageType.MovePlayer:
                         {
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
+                            if (Players.TryGetValue(playerID, out Player player) && player == sender)
                             {
                                 player.Character.Transform.position = new Vector2(BitConverter.ToSingle(buffer, 5), BitConverter.ToSingle(buffer, 9));
                                 player.Character.Rigidbody.velocity = new Vector2(BitConverter.ToSingle(buffer, 17), BitConverter.ToSingle(buffer, 21));
@@ -488,7 +488,7 @@ namespace Room
                                 player.AllPing += (DateTime.Now - player.lastMoveTime).Milliseconds;
                                 player.lastMoveTime = DateTime.Now;
 
-                                float x11 = player.Character.Transform.position.x, y11 = player.Character.Transform.position.y, x22, y22;
+                                float x = player.Character.Transform.position.x, y = player.Character.Transform.position.y, dx, dy;
 
                                 sendBuffer[0] = (byte)SendMessageType.ObjectsMove;
 
@@ -497,9 +497,9 @@ namespace Room
                                 {
                                     if (!item.Equals(player))
                                     {
-                                        x22 = item.Character.Transform.position.x - x11;
-                                        y22 = item.Character.Transform.position.y - y11;
-                                        if (x22 * x22 + y22 * y22 < 900 ||  player.Clan?.Equals(item.Clan) == true)
+                                        dx = item.Character.Transform.position.x - x;
+                                        dy = item.Character.Transform.position.y - y;
+                                        if (dx * dx + dy * dy < 900 ||  player.Clan?.Equals(item.Clan) == true)
                                         {
                                             count++;
                                             index = CopyBuffer(BitConverter.GetBytes(item.ID), sendBuffer, index);
@@ -519,9 +519,9 @@ namespace Room
                                         index += 4;
                                         foreach (Mob mob in World.Mobs.Values)
                                         {
-                                            x22 = mob.Transform.position.x - x11;
-                                            y22 = mob.Transform.position.y - y11;
-                                            if (mob.ResourceID.Equals(7) || x22 * x22 + y22 * y22 < 900)
+                                            dx = mob.Transform.position.x - x;
+                                            dy = mob.Transform.position.y - y;
+                                            if (mob.ResourceID.Equals(7) || dx * dx + dy * dy < 900)
                                             {
                                                 mobCount ++;
                                                 index = CopyBuffer(BitConverter.GetBytes(mob.ID), sendBuffer, index);
@@ -544,19 +544,19 @@ namespace Room
                         break;
                     case ReceiveMessageType.NoMovePlayer:
                         {
-                            int R_playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(R_playerID, out Player R_player1) && R_player1 == R_player)
+                            int playerID = BitConverter.ToInt32(buffer, 1);
+                            if (Players.TryGetValue(playerID, out Player player) && player == sender)
                             {
-                                float x11 = R_player1.Character.Transform.position.x, y11 = R_player1.Character.Transform.position.y, x22, y22;
+                                float x = player.Character.Transform.position.x, y = player.Character.Transform.position.y, dx, dy;
                                 sendBuffer[0] = (byte)SendMessageType.ObjectsMove;
                                 int count = 0, index = 5;
                                 foreach (Player item in Players.Values)
                                 {
-                                    if (!item.Equals(R_player1))
+                                    if (!item.Equals(player))
                                     {
-                                        x22 = item.Character.Transform.position.x - x11;
-                                        y22 = item.Character.Transform.position.y - y11;
-                                        if (x22 * x22 + y22 * y22 < 900)
+                                        dx = item.Character.Transform.position.x - x;
+                                        dy = item.Character.Transform.position.y - y;
+                                        if (dx * dx + dy * dy < 900)
                                         {
                                             count++;
                                             index = CopyBuffer(BitConverter.GetBytes(item.ID), sendBuffer, index);
@@ -576,9 +576,9 @@ namespace Room
                                         index += 4;
                                         foreach (Mob mob in World.Mobs.Values)
                                         {
-                                            x22 = mob.Transform.position.x - x11;
-                                            y22 = mob.Transform.position.y - y11;
-                                            if (x22 * x22 + y22 * y22 < 900)
+                                            dx = mob.Transform.position.x - x;
+                                            dy = mob.Transform.position.y - y;
+                                            if (dx * dx + dy * dy < 900)
                                             {
                                                 mobCount++;
                                                 index = CopyBuffer(BitConverter.GetBytes(mob.ID), sendBuffer, index);
@@ -592,7 +592,7 @@ namespace Room
                                         CopyBuffer(BitConverter.GetBytes(mobCount), sendBuffer, mobCountIndex);
                                         if (count + mobCount > 0)
                                         {
-                                            R_player1.Send(UnReliableFragmentedChannel, sendBuffer, index);
+                                            player.Send(UnReliableFragmentedChannel, sendBuffer, index);
                                         }
                                     }
                                 }
@@ -617,10 +617,10 @@ namespace Room
                         {
                             buffer[0] = (byte)SendMessageType.PlayerTool;
                             int playerId = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerId, out Player play) && play == R_player)
+                            if (Players.TryGetValue(playerId, out Player player) && player == sender)
                             {
                                 int toolID = BitConverter.ToInt32(buffer, 5);
-                                play.Character.ToolID = toolID;
+                                player.Character.ToolID = toolID;
                                 foreach (Player item in Players.Values)
                                 {
                                     item.Send(ReliableChannel, buffer, 9);
@@ -658,11 +658,11 @@ namespace Room
                                     Debug.Log($"Environment Destroy {{ID:{id}}}");
                                     index = 21 + environment.Loot.Length * 5 + 4;
                                     CopyBuffer(BitConverter.GetBytes(environment.Loot.Length), buffer, 21);
-                                    int tempindex = 21 + 4;
-                                    for (int templ = 0; templ < environment.Loot.Length; templ++)
+                                    int lootIndex = 21 + 4;
+                                    for (int i = 0; i < environment.Loot.Length; i++)
                                     {
-                                        buffer[tempindex++] = (byte)environment.Loot[templ].Type;
-                                        tempindex = CopyBuffer(BitConverter.GetBytes(environment.Loot[templ].Count), buffer, tempindex);
+                                        buffer[lootIndex++] = (byte)environment.Loot[i].Type;
+                                        lootIndex = CopyBuffer(BitConverter.GetBytes(environment.Loot[i].Count), buffer, lootIndex);
                                     }
                                     World.Environment.Remove(id);
                                     SpawnEnvironment(NetworkResources.Environment[environment.ResourceID]);
@@ -694,17 +694,17 @@ namespace Room
                                 CopyBuffer(BitConverter.GetBytes(mob.Health), buffer, 5);
                                 int playerID = BitConverter.ToInt32(buffer, 21);
                                 IHealth owner = playerID >= 0 && Players.TryGetValue(playerID, out Player attacker) ? attacker.Character : null;
-                                int index = 25, oldIndex = 0;
+                                int index = 25, lootIndex = 0;
                                 if (mob.Health <= 0)
                                 {
                                     Debug.Log($"Mob Destroy {{ID:{id}}}");
                                     index = 25 + mob.Loot.Length * 5 + 4;
                                     CopyBuffer(BitConverter.GetBytes(mob.Loot.Length), buffer, 25);
-                                    oldIndex = 25 + 4;
-                                    for (int templ = 0; templ < mob.Loot.Length; templ++)
+                                    lootIndex = 25 + 4;
+                                    for (int i = 0; i < mob.Loot.Length; i++)
                                     {
-                                        buffer[oldIndex++] = (byte)mob.Loot[templ].Type;
-                                        oldIndex = CopyBuffer(BitConverter.GetBytes(mob.Loot[templ].Count), buffer, oldIndex);
+                                        buffer[lootIndex++] = (byte)mob.Loot[i].Type;
+                                        lootIndex = CopyBuffer(BitConverter.GetBytes(mob.Loot[i].Count), buffer, lootIndex);
                                     }
                                     World.Mobs.Remove(id);
                                     Destroy(mob.gameObject);
@@ -800,12 +800,12 @@ namespace Room
                                     if (building.Health <= 0)
                                     {
                                         index = 29 + 5 * building.Loot.Length;
-                                        int tempindex = 25;
-                                        tempindex = CopyBuffer(BitConverter.GetBytes(building.Loot.Length), buffer, tempindex);
-                                        for (int templ = 0; templ < building.Loot.Length; templ++)
+                                        int lootIndex = 25;
+                                        lootIndex = CopyBuffer(BitConverter.GetBytes(building.Loot.Length), buffer, lootIndex);
+                                        for (int i = 0; i < building.Loot.Length; i++)
                                         {
-                                            buffer[tempindex++] = (byte)building.Loot[templ].Type;
-                                            tempindex = CopyBuffer(BitConverter.GetBytes(building.Loot[templ].Count), buffer, tempindex);
+                                            buffer[lootIndex++] = (byte)building.Loot[i].Type;
+                                            lootIndex = CopyBuffer(BitConverter.GetBytes(building.Loot[i].Count), buffer, lootIndex);
                                         }
                                         player.Buildings.Remove(id);
                                         player.BuildingsCounts[building.BuildingID]--;
@@ -824,11 +824,11 @@ namespace Room
                         {
                             buffer[0] = (byte)SendMessageType.PlayerHeal;
                             int playerId = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerId, out Player pl) && pl == R_player)
+                            if (Players.TryGetValue(playerId, out Player player) && player == sender)
                             {
                                 int heal = BitConverter.ToInt32(buffer, 5);
-                                pl.Character.Health += heal;
-                                CopyBuffer(BitConverter.GetBytes(pl.Character.Health), buffer, 5);
+                                player.Character.Health += heal;
+                                CopyBuffer(BitConverter.GetBytes(player.Character.Health), buffer, 5);
                                 foreach (Player item in Players.Values)
                                 {
                                     item.Send(ReliableChannel, buffer, 9);
@@ -840,12 +840,12 @@ namespace Room
                         {
                             buffer[0] = (byte)SendMessageType.CreateBuilding;
                             int playerId = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerId, out Player play1) && play1 == R_player)
+                            if (Players.TryGetValue(playerId, out Player player) && player == sender)
                             {
                                 int buildingId = BitConverter.ToInt32(buffer, 5);
                                 if (buildingId < NetworkResources.Buildings.Length)
                                 {
-                                    if (play1.BuildingsCounts[NetworkResources.Buildings[buildingId].BuildingID] >= play1.BuildingsMaxCounts[NetworkResources.Buildings[buildingId].BuildingID])
+                                    if (player.BuildingsCounts[NetworkResources.Buildings[buildingId].BuildingID] >= player.BuildingsMaxCounts[NetworkResources.Buildings[buildingId].BuildingID])
                                     {
                                         return;
                                     }
@@ -854,10 +854,10 @@ namespace Room
                                     pos.y = BitConverter.ToSingle(buffer, 13);
                                     float rotation = BitConverter.ToSingle(buffer, 17);
                                     Building building = Instantiate(NetworkResources.Buildings[buildingId]);
-                                    play1.BuildingsCounts[building.BuildingID]++;
-                                    building.Init(pos, rotation, play1);
+                                    player.BuildingsCounts[building.BuildingID]++;
+                                    building.Init(pos, rotation, player);
                                     CopyBuffer(BitConverter.GetBytes(building.ID), buffer, 21);
-                                    play1.Buildings.Add(building.ID, building);
+                                    player.Buildings.Add(building.ID, building);
                                     foreach (Player item in Players.Values)
                                     {
                                         item.Send(ReliableChannel, buffer, 25);
@@ -869,7 +869,7 @@ namespace Room
                     case ReceiveMessageType.PlayerRespawn:
                         {
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
+                            if (Players.TryGetValue(playerID, out Player player) && player == sender)
                             {
                                 player.Character.gameObject.SetActive(true);
                                 player.Character.Init(player, NetworkResources.SkinHealths[player.SkinID]);
@@ -889,7 +889,7 @@ namespace Room
                             if (Players.TryGetValue(playerID, out Player player))
                             {
                                 int clanID = BitConverter.ToInt32(buffer, 5);
-                                if (Clans.TryGetValue(clanID, out Clan clan) && clan.Owner == R_player && !clan.Members.Contains(player))
+                                if (Clans.TryGetValue(clanID, out Clan clan) && clan.Owner == sender && !clan.Members.Contains(player))
                                 {
                                     clan.Members.Add(player);
                                     player.Clan = clan;
@@ -906,7 +906,7 @@ namespace Room
                     case ReceiveMessageType.JoinClan:
                         {
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
+                            if (Players.TryGetValue(playerID, out Player player) && player == sender)
                             {
                                 int clanID = BitConverter.ToInt32(buffer, 5);
                                 if (Clans.TryGetValue(clanID, out Clan clan))
@@ -921,7 +921,7 @@ namespace Room
                     case ReceiveMessageType.LeaveClan:
                         {
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
+                            if (Players.TryGetValue(playerID, out Player player) && player == sender)
                             {
                                 player.Clan.Members.Remove(player);
                                 player.Clan = null;
@@ -938,7 +938,7 @@ namespace Room
                             int playerID = BitConverter.ToInt32(buffer, 1);
                             int nameLength = BitConverter.ToInt32(buffer, 5);
                             string name = Encoding.UTF8.GetString(buffer, 9, nameLength);
-                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
+                            if (Players.TryGetValue(playerID, out Player player) && player == sender)
                             {
                                 Clan clan = new Clan(name, player);
                                 Clans.Add(clan.ID, clan);
@@ -955,7 +955,7 @@ namespace Room
                     case ReceiveMessageType.DestroyClan:
                         {
                             int clanID = BitConverter.ToInt32(buffer, 1);
-                            if (Clans.TryGetValue(clanID, out Clan clan) && clan.Owner == R_player)
+                            if (Clans.TryGetValue(clanID, out Clan clan) && clan.Owner == sender)
                             {
                                 Debug.Log($"Destroy Clan: {clan.Name}");
                                 buffer[0] = (byte)SendMessageType.DestroyClan;
@@ -976,7 +976,7 @@ namespace Room
                         {
                             buffer[0] = (byte)SendMessageType.ChangeAbilitys;
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (Players.TryGetValue(playerID, out Player player) && player == R_player)
+                            if (Players.TryGetValue(playerID, out Player player) && player == sender)
                             {
                                 player.Character.Abilities = CharacterAbilities.Deserialize(buffer, 5);
                                 foreach (Player item in Players.Values)
